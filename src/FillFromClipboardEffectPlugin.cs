@@ -7,8 +7,6 @@ using PaintDotNet.Imaging;
 using PaintDotNet.IndirectUI;
 using PaintDotNet.PropertySystem;
 using PaintDotNet.Rendering;
-using PaintDotNet.Windows;
-using PaintDotNet.Windows.Framework;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -17,7 +15,6 @@ using System.Text;
 using System.Windows.Forms;
 using SDSize = System.Drawing.Size;
 using SDPoint = System.Drawing.Point;
-using PaintDotNet.Windows.Controls;
 using System.IO;
 using System.IO.Compression;
 using System.Drawing;
@@ -75,6 +72,11 @@ namespace FillFromClipboardEffect
 
         public static string SubmenuName =>
             "Fill";
+
+        public FillFromClipboardEffectPlugin()
+            : base(StaticName, StaticIcon, SubmenuName)
+        {
+        }
 
         private void rtb_LinkClicked(object sender, LinkClickedEventArgs e)
         {
