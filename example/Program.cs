@@ -9,6 +9,7 @@ using FillFromClipboardEffect;
 using PaintDotNet;
 using PaintDotNet.AppModel;
 using PaintDotNet.Clipboard;
+using PaintDotNet.Direct2D1;
 using PaintDotNet.Effects;
 using PaintDotNet.Imaging;
 using PaintDotNet.IndirectUI;
@@ -55,7 +56,13 @@ static class Program
         }
 
         effect.SetToken(new PropertyBasedEffectConfigToken(props));
-        new Bitmap(args[0]).Dispose();
+        using (var canvas = new Bitmap(args[0]))
+        {
+            effect.Environment = new EffectEnvironment(canvas.Size, new Rectangle(Point.Empty, canvas.Size));
+        }
+        var deviceContext = new DeviceContext();
+        effect.Draw(deviceContext);
+        deviceContext.DrawCalls.ForEach(call => Console.WriteLine("Draw: " + call));
     }
 
     static object Parse(object defaultValue, string text)

@@ -1,6 +1,7 @@
 using PaintDotNet;
 using PaintDotNet.AppModel;
 using PaintDotNet.Clipboard;
+using PaintDotNet.Direct2D1;
 using PaintDotNet.Effects;
 using PaintDotNet.Effects.Gpu;
 using PaintDotNet.Imaging;
@@ -15,8 +16,10 @@ using System.Text;
 using System.Windows.Forms;
 using SDSize = System.Drawing.Size;
 using SDPoint = System.Drawing.Point;
+using IDeviceContext = PaintDotNet.Direct2D1.IDeviceContext;
 using System.IO;
 using System.IO.Compression;
+using System.Numerics;
 using System.Drawing;
 
 namespace FillFromClipboardEffect
@@ -332,6 +335,39 @@ namespace FillFromClipboardEffect
             // The fields are set before the base call so they are ready when the base class acts
             // on the new token.
             base.OnSetToken(token);
+        }
+
+        protected override void OnDraw(IDeviceContext deviceContext)
+        {
+            // The source stays wherever the clipboard image does not cover it, and is all that is
+            // drawn when the clipboard holds no image.
+            deviceContext.DrawImage(Environment.SourceImage);
+            if (clipboardBitmapSource == null)
+            {
+                return;
+            }
+
+            // Placement -1 to 1 spans the selection's bounds on each axis; the centre of the zoomed
+            // image goes to that point.
+            Rectangle bounds = Environment.SelectionBounds;
+            SDSize size = clipboardBitmapSource.Size;
+            float centerX = (float)(bounds.X + (placement.X + 1.0) * bounds.Width / 2.0);
+            float centerY = (float)(bounds.Y + (placement.Y + 1.0) * bounds.Height / 2.0);
+
+            IDeviceImage image = deviceContext.CreateImageFromBitmap(clipboardBitmapSource);
+            if (tilingOption != (byte)tilingOptions.None)
+            {
+                bool mirrorX = tilingOption == (byte)tilingOptions.HorizontalMirror || tilingOption == (byte)tilingOptions.BothMirror;
+                bool mirrorY = tilingOption == (byte)tilingOptions.VirticalMirror || tilingOption == (byte)tilingOptions.BothMirror;
+                image = new BorderEffect(image, mirrorX ? BorderEdgeMode.Mirror : BorderEdgeMode.Wrap, mirrorY ? BorderEdgeMode.Mirror : BorderEdgeMode.Wrap);
+            }
+
+            // The clip is pushed before the transform is set, so it stays in canvas coordinates.
+            deviceContext.PushAxisAlignedClip(bounds);
+            deviceContext.Transform = Matrix3x2.CreateScale(zoom) * Matrix3x2.CreateTranslation(centerX - size.Width * zoom / 2, centerY - size.Height * zoom / 2);
+            deviceContext.DrawImage(image, nearestNeighbor ? InterpolationMode.NearestNeighbor : InterpolationMode.Linear);
+            deviceContext.Transform = Matrix3x2.Identity;
+            deviceContext.PopAxisAlignedClip();
         }
 
     }

@@ -254,6 +254,19 @@ namespace PaintDotNet.Effects
         public PropertyBasedEffectConfigToken(PropertyCollection props) => this.props = props;
         public T GetProperty<T>(object propertyName) where T : Property => (T)props[propertyName];
     }
+
+    /// <summary>What the effect draws on: the source image and the selection's bounds.</summary>
+    public sealed class EffectEnvironment
+    {
+        public EffectEnvironment(Size canvasSize, Rectangle selectionBounds)
+        {
+            SourceImage = new Direct2D1.DeviceImage($"source {canvasSize.Width}x{canvasSize.Height}");
+            SelectionBounds = selectionBounds;
+        }
+
+        public Direct2D1.IDeviceImage SourceImage { get; }
+        public Rectangle SelectionBounds { get; }
+    }
 }
 
 namespace PaintDotNet.Effects.Gpu
@@ -272,6 +285,7 @@ namespace PaintDotNet.Effects.Gpu
         public Image Image { get; }
         public string SubMenuName { get; }
         public IServiceProvider Services { get; set; }
+        public EffectEnvironment Environment { get; set; }
 
         public PropertyCollection CreatePropertyCollection() => OnCreatePropertyCollection();
         public ControlInfo CreateConfigUI(PropertyCollection props) => OnCreateConfigUI(props);
@@ -289,6 +303,7 @@ namespace PaintDotNet.Effects.Gpu
         }
 
         public void SetToken(PropertyBasedEffectConfigToken token) => OnSetToken(token);
+        public void Draw(Direct2D1.IDeviceContext deviceContext) => OnDraw(deviceContext);
 
         protected static ControlInfo CreateDefaultConfigUI(PropertyCollection props) => new ControlInfo(props);
 
@@ -296,5 +311,6 @@ namespace PaintDotNet.Effects.Gpu
         protected virtual ControlInfo OnCreateConfigUI(PropertyCollection props) => CreateDefaultConfigUI(props);
         protected virtual void OnCustomizeConfigUIWindowProperties(PropertyCollection props) { }
         protected virtual void OnSetToken(PropertyBasedEffectConfigToken token) { }
+        protected abstract void OnDraw(Direct2D1.IDeviceContext deviceContext);
     }
 }

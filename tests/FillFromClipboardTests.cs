@@ -1,19 +1,47 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
+using System.Numerics;
 using System.Reflection;
 using FillFromClipboardEffect;
 using PaintDotNet;
 using PaintDotNet.AppModel;
 using PaintDotNet.Clipboard;
+using PaintDotNet.Direct2D1;
+using PaintDotNet.Effects;
+using PaintDotNet.Imaging;
 using PaintDotNet.IndirectUI;
 using PaintDotNet.PropertySystem;
+using PaintDotNet.Rendering;
 using Xunit;
 using static FillFromClipboardEffect.FillFromClipboardEffectPlugin;
 
 public class FillFromClipboardTests
 {
-    static FillFromClipboardEffectPlugin NewEffect() =>
-        new FillFromClipboardEffectPlugin { Services = new ServiceProvider(new ShellService(), new ClipboardService(null)) };
+    sealed class ClipboardImage : IBitmapSource
+    {
+        public Size Size => new Size(40, 20);
+    }
+
+    static FillFromClipboardEffectPlugin NewEffect(IBitmapSource clipboard = null) =>
+        new FillFromClipboardEffectPlugin { Services = new ServiceProvider(new ShellService(), new ClipboardService(clipboard)) };
+
+    /// <summary>Sets the properties, hands the token and a 200x100 canvas to the effect, and returns its draw calls.</summary>
+    static List<DrawCall> Draw(IBitmapSource clipboard, Rectangle selection, Vector2Double placement, double zoom, tilingOptions tiling, bool nearestNeighbor = false)
+    {
+        var effect = NewEffect(clipboard);
+        PropertyCollection props = effect.CreatePropertyCollection();
+        props[PropertyNames.Placement].Value = placement;
+        props[PropertyNames.Zoom].Value = zoom;
+        props[PropertyNames.Tiling].Value = tiling;
+        props[PropertyNames.NearestNeighbor].Value = nearestNeighbor;
+        effect.SetToken(new PropertyBasedEffectConfigToken(props));
+        effect.Environment = new EffectEnvironment(new Size(200, 100), selection);
+        var deviceContext = new DeviceContext();
+        effect.Draw(deviceContext);
+        return deviceContext.DrawCalls;
+    }
 
     [Fact]
     public void AboutInfoIsReadFromTheAssemblyAttributes()
@@ -56,5 +84,50 @@ public class FillFromClipboardTests
         Assert.Equal("ElvoZa's Fill From Clipboard v6.0", window[ControlInfoPropertyNames.WindowTitle].Value);
         Assert.Equal(WindowHelpContentType.CustomViaCallback, window[ControlInfoPropertyNames.WindowHelpContentType].Value);
         Assert.Equal("FillFromClipboardEffect.FillFromClipboard.rtz", window[ControlInfoPropertyNames.WindowHelpContent].Value);
+    }
+
+    [Fact]
+    public void DrawingPutsTheZoomedMirroredClipboardImageOverTheSourceInsideTheSelection()
+    {
+        var calls = Draw(new ClipboardImage(), new Rectangle(0, 0, 200, 100), new Vector2Double(0.5, -0.5), 2, tilingOptions.BothMirror, true);
+
+        Assert.Equal(2, calls.Count);
+        Assert.Equal("source 200x100", calls[0].Image.ToString());
+        Assert.Null(calls[0].Clip);
+        var border = Assert.IsType<BorderEffect>(calls[1].Image);
+        Assert.Equal((BorderEdgeMode.Mirror, BorderEdgeMode.Mirror), (border.EdgeModeX, border.EdgeModeY));
+        Assert.Equal(Matrix3x2.CreateScale(2) * Matrix3x2.CreateTranslation(110, 5), calls[1].Transform);
+        Assert.Equal(new Rectangle(0, 0, 200, 100), calls[1].Clip);
+        Assert.Equal(InterpolationMode.NearestNeighbor, calls[1].InterpolationMode);
+    }
+
+    [Fact]
+    public void PlacementSpansTheSelectionBoundsAndZoomScalesAboutTheImageCentre()
+    {
+        var call = Draw(new ClipboardImage(), new Rectangle(10, 20, 100, 50), new Vector2Double(-1, 1), 0.5, tilingOptions.None)[1];
+
+        Assert.Equal(Matrix3x2.CreateScale(0.5f) * Matrix3x2.CreateTranslation(0, 65), call.Transform);
+        Assert.Equal(new Rectangle(10, 20, 100, 50), call.Clip);
+        Assert.Equal(InterpolationMode.Linear, call.InterpolationMode);
+    }
+
+    [Theory]
+    [InlineData(tilingOptions.None, null)]
+    [InlineData(tilingOptions.Tiling, "Wrap Wrap")]
+    [InlineData(tilingOptions.HorizontalMirror, "Mirror Wrap")]
+    [InlineData(tilingOptions.VirticalMirror, "Wrap Mirror")]
+    public void EachTilingOptionPicksItsEdgeModes(tilingOptions tiling, string edgeModes)
+    {
+        var image = Draw(new ClipboardImage(), new Rectangle(0, 0, 200, 100), new Vector2Double(0, 0), 1, tiling)[1].Image;
+
+        Assert.Equal(edgeModes, image is BorderEffect border ? border.EdgeModeX + " " + border.EdgeModeY : null);
+    }
+
+    [Fact]
+    public void AnEmptyClipboardLeavesTheCanvasAsItIs()
+    {
+        var calls = Draw(null, new Rectangle(0, 0, 200, 100), new Vector2Double(0, 0), 1, tilingOptions.Tiling);
+
+        Assert.Equal("source 200x100", Assert.Single(calls).Image.ToString());
     }
 }
