@@ -1,10 +1,11 @@
 // The start: does the host's part, as Paint.NET would, for the plug-in.
-// Usage: example CANVAS.png [CLIPBOARD.png] [Name=Value ...]
+// Usage: example CANVAS.png [CLIPBOARD.png] [Name=Value ...], or example help: the dialog's help button.
 using System;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using FillFromClipboardEffect;
 using PaintDotNet;
 using PaintDotNet.AppModel;
@@ -53,6 +54,14 @@ static class Program
                     Console.WriteLine($"  {value}: {control.ValueDisplayNames[value]}");
                 }
             }
+        }
+
+        if (args[0] == "help")
+        {
+            typeof(FillFromClipboardEffectPlugin)
+                .GetMethod("OnWindowHelpButtonClicked", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(IWin32Window), typeof(string) }, null)
+                .Invoke(effect, new[] { null, windowProps[ControlInfoPropertyNames.WindowHelpContent].Value });
+            return;
         }
 
         effect.SetToken(new PropertyBasedEffectConfigToken(props));

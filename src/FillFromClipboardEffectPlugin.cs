@@ -204,7 +204,8 @@ namespace FillFromClipboardEffect
                 btn_HelpBoxOKButton = new Button();
                 btn_HelpBoxOKButton.AutoSize = true;
                 btn_HelpBoxOKButton.Text = LoadLocalizedString("user32.dll", 800, "OK"); // 800=OK in user32.dll in Windows
-                // Cancel lets both the button and the Escape key close the dialog.
+                // Cancel closes the dialog; as the form's CancelButton, set below, the button also
+                // answers the Escape key.
                 btn_HelpBoxOKButton.DialogResult = DialogResult.Cancel;
                 btn_HelpBoxOKButton.Size = new SDSize(84, 24);
                 // The location places the button at the bottom right of the 564 by 392 client
@@ -213,6 +214,7 @@ namespace FillFromClipboardEffect
                 btn_HelpBoxOKButton.Location = new SDPoint(472, 359);
                 btn_HelpBoxOKButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
                 helpForm.Controls.Add(btn_HelpBoxOKButton);
+                helpForm.CancelButton = btn_HelpBoxOKButton;
 
                 rtb_HelpBox = new RichTextBox();
                 // The text box takes the full width and stops 42 pixels above the bottom, leaving

@@ -43,7 +43,6 @@ namespace PaintDotNet
         public static ImageResource FromImage(Image image) => new ImageResource { Image = image };
     }
 
-    /// <summary>The host's services: hands out the first service of the asked type.</summary>
     public sealed class ServiceProvider : IServiceProvider
     {
         readonly object[] services;
@@ -64,7 +63,6 @@ namespace PaintDotNet.AppModel
         void LaunchUrl(IWin32Window owner, string url);
     }
 
-    /// <summary>Prints the URL where the host would open a browser.</summary>
     public sealed class ShellService : IShellService
     {
         public void LaunchUrl(IWin32Window owner, string url) => Console.WriteLine("LaunchUrl: " + url);
@@ -78,7 +76,6 @@ namespace PaintDotNet.Clipboard
         Imaging.IBitmapSource TryGetBitmap();
     }
 
-    /// <summary>Holds the clipboard's image; null stands for a clipboard without one.</summary>
     public sealed class ClipboardService : IClipboardService
     {
         readonly Imaging.IBitmapSource bitmap;
@@ -94,7 +91,6 @@ namespace PaintDotNet.Imaging
         Size Size { get; }
     }
 
-    /// <summary>An image file's size: the renderer stand-in makes no pixels.</summary>
     public sealed class BitmapSource : IBitmapSource
     {
         public BitmapSource(string path)
@@ -113,14 +109,8 @@ namespace PaintDotNet.Rendering
 {
     public struct Vector2Double
     {
-        public Vector2Double(double x, double y)
-        {
-            X = x;
-            Y = y;
-        }
-
-        public double X { get; }
-        public double Y { get; }
+        public readonly double X, Y;
+        public Vector2Double(double x, double y) => (X, Y) = (x, y);
         public override string ToString() => FormattableString.Invariant($"{X},{Y}");
     }
 }
@@ -215,7 +205,6 @@ namespace PaintDotNet.IndirectUI
         CustomViaCallback
     }
 
-    /// <summary>The dialog: one control per property.</summary>
     public class ControlInfo
     {
         public ControlInfo(PropertyCollection props) => Controls = props.Properties.Select(p => new PropertyControlInfo(p)).ToList();
@@ -255,7 +244,6 @@ namespace PaintDotNet.Effects
         public T GetProperty<T>(object propertyName) where T : Property => (T)props[propertyName];
     }
 
-    /// <summary>What the effect draws on: the source image and the selection's bounds.</summary>
     public sealed class EffectEnvironment
     {
         public EffectEnvironment(Size canvasSize, Rectangle selectionBounds)
@@ -271,7 +259,6 @@ namespace PaintDotNet.Effects
 
 namespace PaintDotNet.Effects.Gpu
 {
-    /// <summary>Keeps the menu entry and what the host hands in, and turns the host's calls into the overrides.</summary>
     public abstract class PropertyBasedGpuDrawingEffect
     {
         protected PropertyBasedGpuDrawingEffect(string name, Image image, string subMenuName)

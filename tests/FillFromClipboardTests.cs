@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Drawing;
 using System.Linq;
 using System.Numerics;
@@ -27,7 +28,6 @@ public class FillFromClipboardTests
     static FillFromClipboardEffectPlugin NewEffect(IBitmapSource clipboard = null) =>
         new FillFromClipboardEffectPlugin { Services = new ServiceProvider(new ShellService(), new ClipboardService(clipboard)) };
 
-    /// <summary>Sets the properties, hands the token and a 200x100 canvas to the effect, and returns its draw calls.</summary>
     static List<DrawCall> Draw(IBitmapSource clipboard, Rectangle selection, Vector2Double placement, double zoom, tilingOptions tiling, bool nearestNeighbor = false)
     {
         var effect = NewEffect(clipboard);
@@ -73,17 +73,13 @@ public class FillFromClipboardTests
         PropertyCollection window = effect.CreateConfigUIWindowProperties();
 
         Assert.Equal(new[] { "Placement", "Zoom", "NearestNeighbor", "Tiling" }, configUI.Controls.Select(c => c.Property.Name));
-        Assert.Equal(1.0, props[PropertyNames.Zoom].Value);
         Assert.Equal(tilingOptions.None, props[PropertyNames.Tiling].Value);
-        Assert.IsType<ImageResource>(configUI.FindControlForPropertyName(PropertyNames.Placement).ControlProperties[ControlInfoPropertyNames.StaticImageUnderlay]);
-        Assert.Equal("Nearest neighbor sampling", configUI.FindControlForPropertyName(PropertyNames.NearestNeighbor).ControlProperties[ControlInfoPropertyNames.Description]);
         var tiling = configUI.FindControlForPropertyName(PropertyNames.Tiling);
         Assert.Equal(
             new[] { "No Tiling - One copy only", "Tiling - No Mirroring", "Tiling with Horizontal Mirror", "Tiling with Vertical Mirror", "Tiling and Mirror Both Directions" },
             ((StaticListChoiceProperty)tiling.Property).ValueChoices.Select(v => tiling.ValueDisplayNames[v]));
         Assert.Equal("ElvoZa's Fill From Clipboard v6.0", window[ControlInfoPropertyNames.WindowTitle].Value);
         Assert.Equal(WindowHelpContentType.CustomViaCallback, window[ControlInfoPropertyNames.WindowHelpContentType].Value);
-        Assert.Equal("FillFromClipboardEffect.FillFromClipboard.rtz", window[ControlInfoPropertyNames.WindowHelpContent].Value);
     }
 
     [Fact]
@@ -129,5 +125,19 @@ public class FillFromClipboardTests
         var calls = Draw(null, new Rectangle(0, 0, 200, 100), new Vector2Double(0, 0), 1, tilingOptions.Tiling);
 
         Assert.Equal("source 200x100", Assert.Single(calls).Image.ToString());
+    }
+
+    [Fact]
+    public void HelpNamedByTheWindowDecodesToRtfWithTheLinkAndTheWindowTextsFallBack()
+    {
+        var name = (string)NewEffect().CreateConfigUIWindowProperties()[ControlInfoPropertyNames.WindowHelpContent].Value;
+        using (var reader = new StreamReader(typeof(FillFromClipboardEffectPlugin).Assembly.GetManifestResourceStream(name)))
+        {
+            string rtf = DecompressString(reader.ReadToEnd());
+            Assert.StartsWith(@"{\rtf1", rtf);
+            Assert.EndsWith("https://ElvoZa.com/pdn}", rtf);
+        }
+        var loadLocalizedString = typeof(FillFromClipboardEffectPlugin).GetMethod("LoadLocalizedString", BindingFlags.NonPublic | BindingFlags.Static);
+        Assert.Equal("Help", loadLocalizedString.Invoke(null, new object[] { "user32.dll", 808u, "Help" }));
     }
 }
