@@ -66,6 +66,8 @@ namespace FillFromClipboardEffect
         private static extern IntPtr GetModuleHandle(string lpModuleName);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
+        [DllImport("user32.dll")]
+        static extern bool DestroyIcon(IntPtr hIcon);
 
         public static string StaticName =>
             "From Clipboard";
@@ -175,6 +177,7 @@ namespace FillFromClipboardEffect
                 resourceText = reader.ReadToEnd();
             }
 
+            IntPtr hIcon = IntPtr.Zero;
             using (var helpForm = new Form())
             {
                 helpForm.SuspendLayout();
@@ -188,11 +191,13 @@ namespace FillFromClipboardEffect
                 helpForm.ShowInTaskbar = false;
                 helpForm.MinimizeBox = false;
                 helpForm.StartPosition = FormStartPosition.CenterParent;
-                if (StaticIcon != null)
+                // StaticIcon builds a new bitmap on every access, so it is read once and disposed.
+                System.Drawing.Image icon = StaticIcon;
+                if (icon != null)
                 {
-                    // StaticIcon builds a new bitmap on every access, so the null check and this
-                    // line each create one.
-                    helpForm.Icon = Icon.FromHandle(((Bitmap)StaticIcon).GetHicon());
+                    hIcon = ((Bitmap)icon).GetHicon();
+                    icon.Dispose();
+                    helpForm.Icon = Icon.FromHandle(hIcon);
                 }
                 else
                 {
@@ -243,6 +248,8 @@ namespace FillFromClipboardEffect
                 helpForm.ResumeLayout();
                 helpForm.ShowDialog();
             }
+            // Icon.FromHandle does not own the handle, so it is destroyed once the form is gone.
+            DestroyIcon(hIcon);
         }
     
         protected override PropertyCollection OnCreatePropertyCollection()
