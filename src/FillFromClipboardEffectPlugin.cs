@@ -167,11 +167,10 @@ namespace FillFromClipboardEffect
         private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent)
         {
             Assembly a = Assembly.GetExecutingAssembly();
-            string resourceName = helpContent;
             string resourceText = "";
             // GetManifestResourceStream returns null for an unknown name, and the StreamReader
             // then throws, so the resource name and the embedded file must match.
-            using (Stream stream = a.GetManifestResourceStream(resourceName))
+            using (Stream stream = a.GetManifestResourceStream(helpContent))
             using (StreamReader reader = new StreamReader(stream))
             {
                 resourceText = reader.ReadToEnd();
@@ -238,7 +237,7 @@ namespace FillFromClipboardEffect
                 // Set Read/Write ability before the content is loaded/set
                 rtb_HelpBox.ReadOnly = false;
                 // Set Rtf Content
-                rtb_HelpBox.Rtf = (FillFromClipboardEffectPlugin.DecompressString(resourceText));
+                rtb_HelpBox.Rtf = DecompressString(resourceText);
                 // Reset back to read-only so user can't change the content
                 rtb_HelpBox.ReadOnly = true;
                 // The text box is added after the button, so the button comes earlier in the
@@ -317,13 +316,13 @@ namespace FillFromClipboardEffect
         protected override void OnCustomizeConfigUIWindowProperties(PropertyCollection props)
         {
             // Change the effect's window title
-            props[ControlInfoPropertyNames.WindowTitle].Value = $"ElvoZa's Fill From Clipboard v6.0";
+            props[ControlInfoPropertyNames.WindowTitle].Value = "ElvoZa's Fill From Clipboard v6.0";
 
             // Add Help
             props[ControlInfoPropertyNames.WindowHelpContentType].Value = WindowHelpContentType.CustomViaCallback;
             // Manifest resource names take the form default namespace, then folder, then file
             // name, so this must match the embedded file path.
-            props[ControlInfoPropertyNames.WindowHelpContent].Value = $"FillFromClipboardEffect.FillFromClipboard.rtz";
+            props[ControlInfoPropertyNames.WindowHelpContent].Value = "FillFromClipboardEffect.FillFromClipboard.rtz";
 
             base.OnCustomizeConfigUIWindowProperties(props);
         }
